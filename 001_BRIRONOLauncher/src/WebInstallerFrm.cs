@@ -15,7 +15,6 @@ using System.ServiceProcess;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
-using BRIRONO.Launcher.Properties;
 
 namespace BRIRONO.Launcher
 {
