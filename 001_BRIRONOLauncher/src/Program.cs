@@ -37,13 +37,13 @@ namespace BRIRONO.Launcher
                 // WithGUI wins over Sync, and only one mode runs.
                 if (options.WithGUI)
                 {
-                    UpdateWithGUI();
+                    UpdateWithGUI(options);
                     return;
                 }
                 else if (options.Sync)
                 {
                     //同步更新
-                    SyncUpdate();
+                    SyncUpdate(options);
                     return;
                 }
                 else
@@ -55,12 +55,17 @@ namespace BRIRONO.Launcher
 
         }
 
-        private static void SyncUpdate()
+        private static void SyncUpdate(Options options)
         {
+            UpgradeManage.Instace.SyncUpdate(options);
         }
 
-        private static void UpdateWithGUI()
+        private static void UpdateWithGUI(Options options)
         {
+            // Visual styles must be set before the installer window is created.
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            UpgradeManage.Instace.NormalUpdate(options);
         }
 
         private static void CheckAndStartUSBService()

@@ -63,15 +63,7 @@ namespace BRIRONO.Launcher
                 {
                     OpenNotePad();
                 }
-                try
-                {
-                    System.Diagnostics.Process.Start(LauncherConfig.MainExe);
-                    DLog.Write("启动客户端");
-                }
-                catch (Exception ex)
-                {
-                    ELog.Write("启动客户端 Exception" + ex.Message);
-                }
+                StartClient();
             }
             else
             {
@@ -104,6 +96,35 @@ namespace BRIRONO.Launcher
             }
 
 
+        }
+
+        /// <summary>
+        /// 同步更新：本次运行中下载并安装服务器上的更新，再启动主程序
+        /// </summary>
+        internal void SyncUpdate(Options options)
+        {
+            Option = options;
+            if (this.CheckOnLine() && DownloadMinor() && MinorUpgrade())
+            {
+                OpenNotePad();
+            }
+            StartClient();
+        }
+
+        /// <summary>
+        /// 启动主程序
+        /// </summary>
+        private void StartClient()
+        {
+            try
+            {
+                System.Diagnostics.Process.Start(LauncherConfig.MainExe);
+                DLog.Write("启动客户端");
+            }
+            catch (Exception ex)
+            {
+                ELog.Write("启动客户端 Exception" + ex.Message);
+            }
         }
 
         /// <summary>
