@@ -189,7 +189,7 @@ namespace BRIRONO.Tests
         }
 
         /// <summary>The encoding that Utils.Decrypt reverses (setting.ini's UpgradeAB and IP).</summary>
-        public static string Encrypt(string text)
+        private static string Encrypt(string text)
         {
             using (DESCryptoServiceProvider des = new DESCryptoServiceProvider())
             {
@@ -199,7 +199,7 @@ namespace BRIRONO.Tests
             }
         }
 
-        public static string Md5(byte[] data)
+        private static string Md5(byte[] data)
         {
             using (MD5 md5 = MD5.Create())
             {
