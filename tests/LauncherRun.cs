@@ -124,8 +124,9 @@ namespace BRIRONO.Tests
         }
 
         /// <summary>
-        /// Runs Launcher.exe with the arguments to its end and returns what it printed. A dialog
-        /// titled "提示" (the installer's message box) is answered with Return.
+        /// Runs Launcher.exe with the arguments to its end and returns what it printed. The
+        /// installer's message box is found by its "OK" button (xdotool finds no window by the
+        /// box's Chinese title) and answered with Return.
         /// </summary>
         public string Run(params string[] args)
         {
