@@ -44,6 +44,24 @@ namespace BRIRONO.Tests
         }
 
         [Fact]
+        public void StartMenuOnlyShortcutIsReplaced()
+        {
+            using (LauncherRun run = new LauncherRun())
+            {
+                string title = "BRIRONO-" + Guid.NewGuid().ToString("N");
+                run.Serve();
+                run.Publish("release", 101, new[] { "a.dll" }, null,
+                    string.Format("<group><lnk icon=\"\" title=\"{0}.lnk\" previous=\"{0}-old\" args=\"\" /></group>", title));
+                File.WriteAllText(Path.Combine(LauncherRun.Programs, title + "-old.lnk"), "");
+
+                run.Run();
+                run.Run();
+                Assert.False(File.Exists(Path.Combine(LauncherRun.Programs, title + "-old.lnk")));
+                Assert.Contains("TargetPath=" + run.App("Launcher.exe"), File.ReadAllText(Path.Combine(LauncherRun.Programs, title + ".lnk")));
+            }
+        }
+
+        [Fact]
         public void DevTakesTheTestChannel()
         {
             using (LauncherRun run = new LauncherRun())

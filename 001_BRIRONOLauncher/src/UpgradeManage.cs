@@ -307,6 +307,16 @@ namespace BRIRONO.Launcher
 
                     var registryKey = OpenRegistryPath(Registry.LocalMachine,
                         "/software/microsoft/windows/currentversion/explorer/shell folders");
+                    if (registryKey != null)
+                    {
+                        foreach (var v in registryKey.GetValueNames())
+                        {
+                            if (v.Contains("Programs"))
+                            {
+                                startMenuPath = registryKey.GetValue(v).ToString();
+                            }
+                        }
+                    }
 
                     //删除原快捷方式
                     if (!string.IsNullOrEmpty(startMenuPath))
