@@ -79,22 +79,26 @@ namespace BRIRONO.Tests
             }
         }
 
-        [Fact]
-        public void PackageWhoseMd5DoesNotMatchStagesNothing()
+        [Theory]
+        [InlineData("b.dll.urd")]
+        [InlineData("launcher.dat.urd")]
+        public void PackageWhoseMd5DoesNotMatchStagesNothing(string tampered)
         {
             using (LauncherRun run = new LauncherRun())
             {
                 run.Serve();
-                run.Publish("release", 101, new[] { "a.dll", "b.dll" });
-                File.AppendAllText(Path.Combine(run.ServerDir, "release", "b.dll.urd"), "tampered");
+                run.Publish("release", 101, new[] { "a.dll", "b.dll" }, new[] { "launcher.dat" });
+                File.AppendAllText(Path.Combine(run.ServerDir, "release", tampered), "tampered");
+                File.WriteAllText(run.App("launcher.dat"), "old launcher.dat");
 
                 run.Run();
                 Assert.False(File.Exists(Path.Combine(run.UpgradeDir, "final_updateConfig.xml")));
-                Assert.False(File.Exists(Path.Combine(run.UpgradeDir, "b.dll")));
+                Assert.False(File.Exists(Path.Combine(run.UpgradeDir, Path.GetFileNameWithoutExtension(tampered))));
 
                 run.Run();
                 Assert.Equal(2, run.MainStarts.Length);
                 Assert.False(File.Exists(run.App("a.dll")));
+                Assert.Equal("old launcher.dat", File.ReadAllText(run.App("launcher.dat")));
             }
         }
 

@@ -564,7 +564,8 @@ namespace BRIRONO.Launcher
                                 client.DownloadFile(baseUrl + fName + ".urd", downloadPath);
                                 if (HashFileByMD5(downloadPath) != rZmd5)
                                 {
-                                    continue;
+                                    DLog.Write(string.Format("[DownloadMinor]{0}下载失败", originPath));
+                                    return false;
                                 }
                                 UnzipFile(downloadPath, LauncherConfig.UpgradePath);
                                 if (HashFileByMD5(unzipFilePath) == rMd5)
