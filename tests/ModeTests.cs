@@ -1,4 +1,5 @@
 using System.IO;
+using System.Xml;
 using Xunit;
 
 namespace BRIRONO.Tests
@@ -19,6 +20,24 @@ namespace BRIRONO.Tests
                 Assert.False(File.Exists(Path.Combine(run.DataDir, "slipped.txt")));
                 Assert.Equal(2, run.MainStarts.Length);
                 Assert.Empty(Directory.GetFiles(run.UpgradeDir));
+            }
+        }
+
+        [Fact]
+        public void WithGuiInstallsNoFileThatFailsItsMd5()
+        {
+            using (LauncherRun run = new LauncherRun())
+            {
+                run.Serve();
+                run.Publish("release", 101, new[] { "a.dll", "b.dll" });
+                string updateXml = Path.Combine(run.ServerDir, "release", "update.xml");
+                XmlDocument doc = new XmlDocument();
+                doc.Load(updateXml);
+                doc.SelectSingleNode("//file[@name='b.dll']").Attributes["unzipmd5"].Value = "tampered";
+                doc.Save(updateXml);
+
+                run.Run("--with-gui");
+                Assert.False(File.Exists(run.App("b.dll")));
             }
         }
 

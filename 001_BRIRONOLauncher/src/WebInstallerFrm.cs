@@ -153,18 +153,20 @@ namespace BRIRONO.Launcher
 								this.pbInstall.Value += 10 / this.mCount;
 							};
 							this.Invoke(method);
+							this.mCopyList.Enqueue(downloadFile2);
 						}
 						else
 						{
 							DLog.Write(string.Format("[DownloadMinor]{0}下载失败", downloadFile2.ZipFileName));
 						}
 					}
-					this.mCopyList.Enqueue(downloadFile2);
 				}
 			}
 			while (this.mUnzipFileList.Count > 0);
 			if (this.mCopyList.Count != this.mCount)
 			{
+				MessageBox.Show("更新失败，请重试！");
+				Application.Exit();
 				return;
 			}
 			do
