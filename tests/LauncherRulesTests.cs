@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using BRIRONO.Launcher;
 using Xunit;
 
@@ -64,6 +65,22 @@ namespace BRIRONO.Tests
             Assert.Equal("a.dll.urd", completed.UserState);
             Assert.False(downloader.IsRuning);
             Assert.False(stream.CanWrite);
+        }
+
+        [Fact]
+        public void DownloaderResumingFromAServerThatSendsTheWholeFileKeepsOneCopy()
+        {
+            using (LauncherRun run = new LauncherRun())
+            {
+                run.Serve();
+                File.WriteAllText(Path.Combine(run.ServerDir, "a.dll.urd"), "0123456789");
+                MemoryStream stream = new MemoryStream();
+                stream.Write(Encoding.ASCII.GetBytes("01234"), 0, 5);
+                stream.Position = 0;
+
+                new Downloader("a.dll.urd").DownloadFile(stream, run.DownloadUrl("a.dll.urd"), 5L, "a.dll.urd");
+                Assert.Equal("0123456789", Encoding.ASCII.GetString(stream.ToArray()));
+            }
         }
     }
 }

@@ -85,6 +85,11 @@ namespace BRIRONO.Tests
             get { return File.Exists(App("main_started.log")) ? File.ReadAllLines(App("main_started.log")) : new string[0]; }
         }
 
+        public string DownloadUrl(string file)
+        {
+            return string.Format("http://127.0.0.1:{0}/download/{1}", mPort, file);
+        }
+
         public void Serve()
         {
             mServer = new UpdateServer.UpdateServer(ServerDir, mPort);

@@ -117,6 +117,12 @@ namespace BRIRONO.Launcher
                         mStream.Seek(fileOffset, SeekOrigin.Current);
                     }
                     WebResponse res = req.GetResponse();
+                    if (fileOffset > 0 && ((HttpWebResponse)res).StatusCode != HttpStatusCode.PartialContent)
+                    {
+                        // The server ignored the range and sends the whole file, so it replaces
+                        // what the stream holds.
+                        mStream.SetLength(0);
+                    }
                     // Total equals the bytes still to come plus what the stream already holds.
                     // Example: 400 local + 600 remaining = 1000, so after the next 100 bytes
                     // progress reads 50.
@@ -124,7 +130,8 @@ namespace BRIRONO.Launcher
                     using (Stream res_stream = res.GetResponseStream())
                     {
                         long bytes = mStream.Length;
-                        // Reads in 1 KB chunks. There is one progress event per chunk written.
+                        // Reads in 1 KB chunks. There is one progress event per chunk written when the
+                        // server sends the length.
                         byte[] buffer = new byte[1024];
                         int data_Len = res_stream.Read(buffer, 0, buffer.Length);
                         while (data_Len > 0)
@@ -137,7 +144,7 @@ namespace BRIRONO.Launcher
                             }
                             bytes = data_Len + bytes;
                             mStream.Write(buffer, 0, data_Len);
-                            if (DownloadProgressChangedEvent != null)
+                            if (DownloadProgressChangedEvent != null && res.ContentLength >= 0)
                             {
                                 // bytes*100 is computed in long before dividing, so large files do
                                 // not overflow int.
@@ -175,6 +182,7 @@ namespace BRIRONO.Launcher
                 // Failures outside the inner try also end in the completion event, after Started
                 // has already fired.
                 mIsRuning = false;
+                stream.Dispose();
                 if (DownloadProgressComplatedEvent != null)
                 {
                     downArgs.Error = ex;
