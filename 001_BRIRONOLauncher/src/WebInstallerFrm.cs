@@ -129,7 +129,7 @@ namespace BRIRONO.Launcher
 					break;
 				}
 			}
-			if (this.mUnzipFileList.Count != this.mCount)
+			if (this.mIsCancel || this.mUnzipFileList.Count != this.mCount)
 			{
 				return;
 			}
@@ -199,8 +199,9 @@ namespace BRIRONO.Launcher
 				Process.Start(LauncherConfig.MainExe);
 				DLog.Write("启动客户端");
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				ELog.Write("启动客户端 Exception" + ex.Message);
 			}
 			this.Invoke(new MethodInvoker(delegate
 			{
@@ -346,10 +347,16 @@ namespace BRIRONO.Launcher
 
 		private void downloader_DownloadProgressComplatedEvent(object sender, DownloadFileProgressChangedEventArgs e)
 		{
+			if (this.mIsCancel)
+			{
+				return;
+			}
 			if (e.Error == null)
 			{
 				MethodInvoker method = delegate
 				{
+					// An archive left by an earlier, interrupted update is replaced.
+					File.Delete(e.UserState.ToString());
 					File.Move(e.UserState.ToString() + ".tmp", e.UserState.ToString());
 					this.pbInstall.Value += 80 / this.mCount;
 				};
@@ -362,6 +369,11 @@ namespace BRIRONO.Launcher
 
 		private void downloader_DownloadProgressChangedEvent(object sender, DownloadFileProgressChangedEventArgs e)
 		{
+			if (this.mIsCancel)
+			{
+				((Downloader)sender).CancelDownload(true);
+				return;
+			}
 			this.Invoke(new MethodInvoker(delegate
 			{
 				this.pbDownload.Value = e.Progress;
@@ -378,6 +390,7 @@ namespace BRIRONO.Launcher
 
 		private void btnCancel_Click(object sender, EventArgs e)
 		{
+			this.mIsCancel = true;
 			this.Close();
 		}
 
