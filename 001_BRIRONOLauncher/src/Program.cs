@@ -132,7 +132,7 @@ namespace BRIRONO.Launcher
                     if (process.Id != current.Id)
                     {
                         //保证要打开的进程同已经存在的进程来自同一个文件路径
-                        if (System.Reflection.Assembly.GetExecutingAssembly().Location.Replace("/", "\\") == current.MainModule.FileName)
+                        if (System.Reflection.Assembly.GetExecutingAssembly().Location.Replace("/", "\\") == process.MainModule.FileName)
                         {
                             //返回已经存在的进程
                             return process;
