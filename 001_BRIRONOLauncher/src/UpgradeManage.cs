@@ -430,9 +430,9 @@ namespace BRIRONO.Launcher
         {
             if (this.CheckNet())
             {
-                mDownloadUrl = GetDownloadUrl();
                 try
                 {
+                    mDownloadUrl = GetDownloadUrl();
                     var localVer = this.GetLocalVer();
                     DLog.Write(string.Format("[CheckOnLine]检查更新，本地 ver = {0}", localVer));
                     HttpWebRequest request;
