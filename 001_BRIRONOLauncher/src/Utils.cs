@@ -39,14 +39,20 @@ namespace BRIRONO.Launcher
                 {
                     if (!String.IsNullOrEmpty(e.Data))
                     {
-                        result.AppendLine(e.Data.Trim());
+                        lock (result)
+                        {
+                            result.AppendLine(e.Data.Trim());
+                        }
                     }
                 };
                 p.ErrorDataReceived += (sender, e) =>
                  {
                      if (!String.IsNullOrEmpty(e.Data))
                      {
-                         result.AppendLine(e.Data.Trim());
+                         lock (result)
+                         {
+                             result.AppendLine(e.Data.Trim());
+                         }
                      }
                  };
                 p.Exited += (sender, e) =>
@@ -55,7 +61,12 @@ namespace BRIRONO.Launcher
                 p.Start();
                 p.BeginOutputReadLine();
                 p.BeginErrorReadLine();
-                p.WaitForExit(20000);
+                if (p.WaitForExit(20000))
+                {
+                    // The exit can come before the last output lines; this waits for the readers.
+                    p.WaitForExit();
+                }
+                p.Close();
                 return result.ToString();
             }
             catch (Exception)
