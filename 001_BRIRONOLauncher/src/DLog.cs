@@ -52,15 +52,17 @@ namespace BRIRONO.Launcher
 			{
 				try
 				{
-					FileStream file = new FileStream(DEBUGLOG, FileMode.OpenOrCreate, FileAccess.Write);
-					StreamWriter writer = new StreamWriter(file, System.Text.Encoding.Default);
-					// OpenOrCreate starts at offset 0, so seek to the end to append instead of
-					// overwriting.
-					writer.BaseStream.Seek(0, SeekOrigin.End);
-					writer.WriteLine(string.Format("{0} : {1}", DateTime.Now.ToString("g"), debugInfo));
-					writer.Flush();
-					writer.Close();
-					file.Close();
+					using (FileStream file = new FileStream(DEBUGLOG, FileMode.OpenOrCreate, FileAccess.Write))
+					using (StreamWriter writer = new StreamWriter(file, System.Text.Encoding.Default))
+					{
+						// OpenOrCreate starts at offset 0, so seek to the end to append instead of
+						// overwriting.
+						writer.BaseStream.Seek(0, SeekOrigin.End);
+						writer.WriteLine(string.Format("{0} : {1}", DateTime.Now.ToString("g"), debugInfo));
+						writer.Flush();
+						writer.Close();
+						file.Close();
+					}
 				}
 				catch (Exception ex)
 				{

@@ -45,14 +45,16 @@ namespace BRIRONO.Launcher
             }
             try
             {
-                FileStream file = new FileStream(DEBUGLOG, FileMode.OpenOrCreate, FileAccess.Write);
-                StreamWriter writer = new StreamWriter(file, System.Text.Encoding.Default);
-                // Seek to the end so OpenOrCreate appends rather than overwrites.
-                writer.BaseStream.Seek(0, SeekOrigin.End);
-                writer.WriteLine(debugInfo);
-                writer.Flush();
-                writer.Close();
-                file.Close();
+                using (FileStream file = new FileStream(DEBUGLOG, FileMode.OpenOrCreate, FileAccess.Write))
+                using (StreamWriter writer = new StreamWriter(file, System.Text.Encoding.Default))
+                {
+                    // Seek to the end so OpenOrCreate appends rather than overwrites.
+                    writer.BaseStream.Seek(0, SeekOrigin.End);
+                    writer.WriteLine(debugInfo);
+                    writer.Flush();
+                    writer.Close();
+                    file.Close();
+                }
             }
             catch (Exception ex)
             {
