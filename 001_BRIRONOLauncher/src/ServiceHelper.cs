@@ -160,6 +160,8 @@ namespace BRIRONO.Launcher
                         //开始一项服务
                         if (StartService(sv_handle, 0, null) == 0)
                         {
+                            CloseServiceHandle(sv_handle);
+                            CloseServiceHandle(sc_handle);
                             return false;
                         }
                         else
@@ -204,6 +206,8 @@ namespace BRIRONO.Launcher
                     {
                         if(StartService(handle, 0, null) == 0)
                         {
+                            CloseServiceHandle(handle);
+                            CloseServiceHandle(sc_handle);
                             return false;
                         }
                         else
@@ -227,29 +231,35 @@ namespace BRIRONO.Launcher
 
         public static void StopService(string serviceName)
         {
-            // Sends Stop only when the service is Running, then polls every 100 ms with no time
-            // limit. It returns only once the service reports Stopped.
+            // Sends Stop when the service is Running, or once it is Running or Paused after a
+            // pending state, and polls every 100 ms until it reports Stopped or is gone.
             ServiceController[] services = ServiceController.GetServices();
             foreach (ServiceController service in services)
             {
                 if (service.ServiceName.Equals(serviceName))
                 {
-                    // A service that is StartPending or Paused gets no Stop, but the loop still
-                    // waits for it to reach Stopped.
+                    bool stopSent = service.Status == ServiceControllerStatus.Running;
                     if (service.Status == ServiceControllerStatus.Running)
                     {
                         service.Stop();
                     }
                     while (true)
                     {
+                        bool found = false;
                         // GetServices is queried again on each pass because a ServiceController
                         // caches Status until Refresh.
                         foreach (ServiceController sc in ServiceController.GetServices())
                         {
                             if (sc.ServiceName.Equals(serviceName))
                             {
+                                found = true;
                                 if (sc.Status != ServiceControllerStatus.Stopped)
                                 {
+                                    if (!stopSent && (sc.Status == ServiceControllerStatus.Running || sc.Status == ServiceControllerStatus.Paused))
+                                    {
+                                        sc.Stop();
+                                        stopSent = true;
+                                    }
                                     Thread.Sleep(100);
                                 }
                                 else
@@ -257,6 +267,10 @@ namespace BRIRONO.Launcher
                                     return;
                                 }
                             }
+                        }
+                        if (!found)
+                        {
+                            return;
                         }
                     }
                 }
