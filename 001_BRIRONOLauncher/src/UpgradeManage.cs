@@ -73,9 +73,9 @@ namespace BRIRONO.Launcher
                     DLog.Write("服务器上没有更新，启动主程序");
                     System.Diagnostics.Process.Start(LauncherConfig.MainExe);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    ELog.Write("启动客户端 Exception" + ex.Message);
                 }
                 bool upgradeServer = this.CheckOnLine();
                 if (upgradeServer)
