@@ -49,6 +49,7 @@ namespace BRIRONO.Tests
             Directory.CreateDirectory(Path.Combine(folder, "Language"));
             File.WriteAllText(Path.Combine(folder, "Language", "zh_CN.lang"),
                 "'quoted comment\n/slash comment\nOK = 好\nFormula=a=b\n=no key\nNoEquals\n");
+            File.WriteAllText(Path.Combine(folder, "Language", "en_US.lang"), "OK = OK\n");
             try
             {
                 Directory.SetCurrentDirectory(folder);
@@ -57,6 +58,10 @@ namespace BRIRONO.Tests
                 Assert.Equal("a=b", lang["formula"]);
                 Assert.Equal("取消", lang["cancel"]);
                 Assert.DoesNotContain(lang.Keys, key => key.Contains("comment") || key.Contains("noequals") || key == "");
+
+                Dictionary<string, string> english = mSkin.LoadLanguagePack("en_US");
+                Assert.Equal("OK", english["ok"]);
+                Assert.Equal("取消", english["cancel"]);
             }
             finally
             {

@@ -187,7 +187,10 @@ namespace BRIRONO.Skins
                     img.Save(mem, ImageFormat.Png);
                     // The Bitmap keeps reading from the PNG stream it was built from, so GetHicon
                     // must run inside the using block, before the stream is disposed.
-                    icon = System.Drawing.Icon.FromHandle(new System.Drawing.Bitmap(mem).GetHicon());
+                    using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(mem))
+                    {
+                        icon = System.Drawing.Icon.FromHandle(bitmap.GetHicon());
+                    }
                 }
             }
             catch (Exception)
@@ -226,8 +229,8 @@ namespace BRIRONO.Skins
             Dictionary<string, string> MyLang = new Dictionary<string, string>();
             // File entries are loaded first and duplicate keys are skipped, so the file overrides
             // the built-in text and the embedded resource only fills keys the file lacks.
-            LoadLanguageFormFile("zh_CN.lang", MyLang);
-            LoadLanguage("lang_zh_CN", MyLang);
+            LoadLanguageFormFile(lang + ".lang", MyLang);
+            LoadLanguage("lang_" + lang, MyLang);
 
             return MyLang;
 
