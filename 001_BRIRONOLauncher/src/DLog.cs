@@ -60,8 +60,6 @@ namespace BRIRONO.Launcher
 						writer.BaseStream.Seek(0, SeekOrigin.End);
 						writer.WriteLine(string.Format("{0} : {1}", DateTime.Now.ToString("g"), debugInfo));
 						writer.Flush();
-						writer.Close();
-						file.Close();
 					}
 				}
 				catch (Exception ex)

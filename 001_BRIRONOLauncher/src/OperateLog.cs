@@ -52,8 +52,6 @@ namespace BRIRONO.Launcher
                     writer.BaseStream.Seek(0, SeekOrigin.End);
                     writer.WriteLine(debugInfo);
                     writer.Flush();
-                    writer.Close();
-                    file.Close();
                 }
             }
             catch (Exception ex)

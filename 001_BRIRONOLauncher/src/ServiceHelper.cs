@@ -239,7 +239,7 @@ namespace BRIRONO.Launcher
                 if (service.ServiceName.Equals(serviceName))
                 {
                     bool stopSent = service.Status == ServiceControllerStatus.Running;
-                    if (service.Status == ServiceControllerStatus.Running)
+                    if (stopSent)
                     {
                         service.Stop();
                     }
