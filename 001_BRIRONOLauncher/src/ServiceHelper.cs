@@ -299,6 +299,7 @@ namespace BRIRONO.Launcher
                 IntPtr sv_handle = OpenService(sc_handle, svcName, (uint)DELETE);
                 if (sv_handle.ToInt32() == 0)
                 {
+                    CloseServiceHandle(sc_handle);
                     return false;
                 }
                 //删除服务
@@ -312,6 +313,7 @@ namespace BRIRONO.Launcher
                 }
                 else
                 {
+                    CloseServiceHandle(sv_handle);
                     CloseServiceHandle(sc_handle);
                     return false;
                 }
