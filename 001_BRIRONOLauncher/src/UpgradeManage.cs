@@ -267,6 +267,7 @@ namespace BRIRONO.Launcher
                                 startMenuPath = registryKey.GetValue(v).ToString();
                             }
                         }
+                        registryKey.Close();
                     }
                     //删除原快捷方式
                     if (!string.IsNullOrEmpty(desktopPath))
@@ -316,6 +317,7 @@ namespace BRIRONO.Launcher
                                 startMenuPath = registryKey.GetValue(v).ToString();
                             }
                         }
+                        registryKey.Close();
                     }
 
                     //删除原快捷方式
@@ -447,15 +449,18 @@ namespace BRIRONO.Launcher
                     request.Headers.Add("ab", LauncherConfig.AB);
                     DLog.Write(string.Format("ab = {0}", LauncherConfig.AB));
                     request.Method = "HEAD";
-                    HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                    int onlineVer = int.Parse(response.GetResponseHeader("minorver"));
-                    try
+                    int onlineVer;
+                    using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                     {
-                        Option.WithGUI = bool.Parse(response.GetResponseHeader("forceupdate"));
-                    }
-                    catch (Exception)
-                    {
+                        onlineVer = int.Parse(response.GetResponseHeader("minorver"));
+                        try
+                        {
+                            Option.WithGUI = bool.Parse(response.GetResponseHeader("forceupdate"));
+                        }
+                        catch (Exception)
+                        {
 
+                        }
                     }
                     DLog.Write(string.Format("[CheckOnLine]检查服务器更新，服务器 Ver = {0}", onlineVer));
 
@@ -897,13 +902,20 @@ namespace BRIRONO.Launcher
         private RegistryKey OpenRegistryPath(RegistryKey root, String s)
         {
             s = s.Remove(0, 1) + "/";
+            RegistryKey key = root;
             while (s.IndexOf("/") != -1)
             {
-                root = root.OpenSubKey(s.Substring(0, s.IndexOf("/")));
+                RegistryKey parent = key;
+                key = key.OpenSubKey(s.Substring(0, s.IndexOf("/")));
+                // Close each key opened on the way; the caller's root stays open.
+                if (parent != root)
+                {
+                    parent.Close();
+                }
                 s = s.Remove(0, s.IndexOf("/") + 1);
             }
 
-            return root;
+            return key;
         }
 
         private int GetMarjorVer()
