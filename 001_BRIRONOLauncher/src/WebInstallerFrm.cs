@@ -166,7 +166,10 @@ namespace BRIRONO.Launcher
 			if (this.mCopyList.Count != this.mCount)
 			{
 				MessageBox.Show("更新失败，请重试！");
-				Application.Exit();
+				this.Invoke(new MethodInvoker(delegate
+				{
+					this.Close();
+				}));
 				return;
 			}
 			do
