@@ -71,26 +71,25 @@ namespace BRIRONO.Launcher
 			xmlDocument.XmlResolver = null;
 			xmlDocument.Load(configUrl);
 			XmlElement documentElement = xmlDocument.DocumentElement;
-			documentElement.SelectSingleNode("minor");
 			XmlNodeList childNodes = documentElement.SelectSingleNode("minor").ChildNodes;
 			for (int i = 0; i < childNodes.Count; i++)
 			{
-				string value = childNodes[i].Attributes["unzipmd5"].Value;
-				string value2 = childNodes[i].Attributes["zipmd5"].Value;
-				string value3 = childNodes[i].Attributes["name"].Value;
-				string zipFileName = Path.Combine(upgradePath, value3 + ".urd");
-				string unZipFileName = Path.Combine(upgradePath, value3);
-				string path = Path.Combine(LauncherConfig.AppRunPath, value3);
-				if (!File.Exists(path) || !(WebInstallerFrm.HashFileByMD5(path) == value))
+				string rMd5 = childNodes[i].Attributes["unzipmd5"].Value;
+				string rZmd5 = childNodes[i].Attributes["zipmd5"].Value;
+				string fName = childNodes[i].Attributes["name"].Value;
+				string zipFileName = Path.Combine(upgradePath, fName + ".urd");
+				string unZipFileName = Path.Combine(upgradePath, fName);
+				string originPath = Path.Combine(LauncherConfig.AppRunPath, fName);
+				if (!File.Exists(originPath) || WebInstallerFrm.HashFileByMD5(originPath) != rMd5)
 				{
 					DownloadFile item = new DownloadFile
 					{
-						Url = this.mDownloadUrl + value3 + ".urd",
+						Url = this.mDownloadUrl + fName + ".urd",
 						ZipFileName = zipFileName,
-						FileName = value3,
+						FileName = fName,
 						UnZipFileName = unZipFileName,
-						ZipMD5 = value2,
-						UnZipMD5 = value
+						ZipMD5 = rZmd5,
+						UnZipMD5 = rMd5
 					};
 					this.mDownloadList.Enqueue(item);
 				}
@@ -135,29 +134,28 @@ namespace BRIRONO.Launcher
 			}
 			do
 			{
-				DownloadFile downloadFile2 = null;
+				DownloadFile downloadFile = null;
 				if (this.mUnzipFileList.Count > 0)
 				{
-					downloadFile2 = this.mUnzipFileList.Dequeue();
+					downloadFile = this.mUnzipFileList.Dequeue();
 				}
-				if (downloadFile2 != null)
+				if (downloadFile != null)
 				{
-					if (WebInstallerFrm.HashFileByMD5(downloadFile2.ZipFileName) == downloadFile2.ZipMD5)
+					if (WebInstallerFrm.HashFileByMD5(downloadFile.ZipFileName) == downloadFile.ZipMD5)
 					{
-						this.UnzipFile(downloadFile2.ZipFileName, LauncherConfig.UpgradePath);
-						if (WebInstallerFrm.HashFileByMD5(downloadFile2.UnZipFileName) == downloadFile2.UnZipMD5)
+						this.UnzipFile(downloadFile.ZipFileName, LauncherConfig.UpgradePath);
+						if (WebInstallerFrm.HashFileByMD5(downloadFile.UnZipFileName) == downloadFile.UnZipMD5)
 						{
-							DLog.Write(string.Format("[DownloadMinor]{0}下载成功", downloadFile2.FileName));
-							MethodInvoker method = delegate
+							DLog.Write(string.Format("[DownloadMinor]{0}下载成功", downloadFile.FileName));
+							this.Invoke(new MethodInvoker(delegate
 							{
 								this.pbInstall.Value += 10 / this.mCount;
-							};
-							this.Invoke(method);
-							this.mCopyList.Enqueue(downloadFile2);
+							}));
+							this.mCopyList.Enqueue(downloadFile);
 						}
 						else
 						{
-							DLog.Write(string.Format("[DownloadMinor]{0}下载失败", downloadFile2.ZipFileName));
+							DLog.Write(string.Format("[DownloadMinor]{0}下载失败", downloadFile.ZipFileName));
 						}
 					}
 				}
@@ -174,19 +172,18 @@ namespace BRIRONO.Launcher
 			}
 			do
 			{
-				DownloadFile downloadFile3 = null;
+				DownloadFile downloadFile = null;
 				if (this.mCopyList.Count > 0)
 				{
-					downloadFile3 = this.mCopyList.Dequeue();
+					downloadFile = this.mCopyList.Dequeue();
 				}
-				if (downloadFile3 != null)
+				if (downloadFile != null)
 				{
-					WebInstallerFrm.CopyFile(LauncherConfig.UpgradePath, LauncherConfig.AppRunPath, downloadFile3);
-					MethodInvoker method2 = delegate
+					WebInstallerFrm.CopyFile(LauncherConfig.UpgradePath, LauncherConfig.AppRunPath, downloadFile);
+					this.Invoke(new MethodInvoker(delegate
 					{
 						this.pbInstall.Value += 10 / this.mCount;
-					};
-					this.Invoke(method2);
+					}));
 				}
 			}
 			while (this.mCopyList.Count > 0);
@@ -219,46 +216,46 @@ namespace BRIRONO.Launcher
 			xmlDocument.XmlResolver = null;
 			xmlDocument.Load(LauncherConfig.UpdateXml);
 			XmlElement documentElement = xmlDocument.DocumentElement;
-			XmlNode xmlNode = documentElement.SelectSingleNode("/AutoUpdater/shortcuts");
-			string path = "";
-			string path2 = "";
-			if (xmlNode.HasChildNodes)
+			XmlNode shortcutsNode = documentElement.SelectSingleNode("/AutoUpdater/shortcuts");
+			string desktopPath = "";
+			string startMenuPath = "";
+			if (shortcutsNode.HasChildNodes)
 			{
-				XmlNode xmlNode2 = xmlNode.SelectSingleNode("desktop/lnk");
-				if (xmlNode2 != null)
+				XmlNode desktopNode = shortcutsNode.SelectSingleNode("desktop/lnk");
+				if (desktopNode != null)
 				{
 					DLog.Write("开始修改桌面快捷方式");
-					string value = xmlNode2.Attributes["icon"].Value;
-					string value2 = xmlNode2.Attributes["title"].Value;
-					string value3 = xmlNode2.Attributes["previous"].Value;
-					string value4 = xmlNode2.Attributes["args"].Value;
+					string iconPath = desktopNode.Attributes["icon"].Value;
+					string linkName = desktopNode.Attributes["title"].Value;
+					string pLinkName = desktopNode.Attributes["previous"].Value;
+					string args = desktopNode.Attributes["args"].Value;
 					RegistryKey registryKey = this.OpenRegistryPath(Registry.LocalMachine, "/software/microsoft/windows/currentversion/explorer/shell folders");
 					if (registryKey != null)
 					{
 						string[] valueNames = registryKey.GetValueNames();
-						foreach (string text in valueNames)
+						foreach (string v in valueNames)
 						{
-							if (text.Contains("Desktop"))
+							if (v.Contains("Desktop"))
 							{
-								path = registryKey.GetValue(text).ToString();
+								desktopPath = registryKey.GetValue(v).ToString();
 							}
-							if (text.Contains("Programs"))
+							if (v.Contains("Programs"))
 							{
-								path2 = registryKey.GetValue(text).ToString();
+								startMenuPath = registryKey.GetValue(v).ToString();
 							}
 						}
 					}
-					if (!string.IsNullOrEmpty(path))
+					if (!string.IsNullOrEmpty(desktopPath))
 					{
-						Shortcut.DeleteShortcut(path, value3);
+						Shortcut.DeleteShortcut(desktopPath, pLinkName);
 						DLog.Write("删除旧的快捷方式");
 						ShortcutArgs shortcutArgs = new ShortcutArgs
 						{
-							LinkPath = Path.Combine(path, value2),
+							LinkPath = Path.Combine(desktopPath, linkName),
 							Description = "",
 							IconLocation = LauncherConfig.MainExe + ",0",
 							TargetPath = Path.Combine(LauncherConfig.AppRunPath, "Launcher.exe"),
-							Arguments = value4,
+							Arguments = args,
 							WindowStyle = 1,
 							WorkingDirectory = LauncherConfig.AppRunPath
 						};
@@ -269,28 +266,28 @@ namespace BRIRONO.Launcher
 						DLog.Write("destop路径为空");
 					}
 				}
-				XmlNode xmlNode3 = xmlNode.SelectSingleNode("group/lnk");
-				if (xmlNode3 != null)
+				XmlNode groupNode = shortcutsNode.SelectSingleNode("group/lnk");
+				if (groupNode != null)
 				{
 					DLog.Write("开始替换开始菜单中的快捷方式");
-					string value5 = xmlNode3.Attributes["title"].Value;
-					string value6 = xmlNode3.Attributes["args"].Value;
-					string text2 = xmlNode3.Attributes["icon"].Value;
-					string value7 = xmlNode3.Attributes["previous"].Value;
+					string linkName = groupNode.Attributes["title"].Value;
+					string args = groupNode.Attributes["args"].Value;
+					string iconPath = groupNode.Attributes["icon"].Value;
+					string pLinkName = groupNode.Attributes["previous"].Value;
 					this.OpenRegistryPath(Registry.LocalMachine, "/software/microsoft/windows/currentversion/explorer/shell folders");
-					if (!string.IsNullOrEmpty(path2))
+					if (!string.IsNullOrEmpty(startMenuPath))
 					{
-						Shortcut.DeleteShortcut(path2, value7);
-						ShortcutArgs shortcutArgs2 = new ShortcutArgs
+						Shortcut.DeleteShortcut(startMenuPath, pLinkName);
+						ShortcutArgs shortcutArgs = new ShortcutArgs
 						{
-							LinkPath = Path.Combine(path2, value5),
+							LinkPath = Path.Combine(startMenuPath, linkName),
 							IconLocation = LauncherConfig.MainExe + ",0",
 							TargetPath = Path.Combine(LauncherConfig.AppRunPath, "Launcher.exe"),
-							Arguments = value6,
+							Arguments = args,
 							WindowStyle = 1,
 							WorkingDirectory = LauncherConfig.AppRunPath
 						};
-						Shortcut.CreateLnk(shortcutArgs2);
+						Shortcut.CreateLnk(shortcutArgs);
 					}
 					else
 					{
@@ -314,37 +311,36 @@ namespace BRIRONO.Launcher
 
 		private void OpenNotePad()
 		{
-			string text = Path.Combine(LauncherConfig.AppRunPath, "updateinfo.txt");
-			string text2 = Path.Combine(LauncherConfig.AppRunPath, "更新说明.txt");
-			if (File.Exists(text))
+			string sourceFile = Path.Combine(LauncherConfig.AppRunPath, "updateinfo.txt");
+			string targetFile = Path.Combine(LauncherConfig.AppRunPath, "更新说明.txt");
+			if (File.Exists(sourceFile))
 			{
-				if (File.Exists(text2))
+				if (File.Exists(targetFile))
 				{
-					File.Delete(text2);
+					File.Delete(targetFile);
 				}
-				File.Move(text, text2);
+				File.Move(sourceFile, targetFile);
 				Process.Start(new ProcessStartInfo
 				{
 					FileName = "notepad",
 					UseShellExecute = false,
-					Arguments = text2
+					Arguments = targetFile
 				});
 			}
 		}
 
 		private static void CopyFile(string sourceDir, string desDir, DownloadFile file)
 		{
-			string executablePath = Application.ExecutablePath;
-			string sourceFileName = Path.Combine(sourceDir, Path.GetFileName(file.FileName));
-			string text = Path.Combine(desDir, file.FileName);
-			string directoryName = Path.GetDirectoryName(text);
-			if (!Directory.Exists(directoryName))
+			string source = Path.Combine(sourceDir, Path.GetFileName(file.FileName));
+			string target = Path.Combine(desDir, file.FileName);
+			string targetDir = Path.GetDirectoryName(target);
+			if (!Directory.Exists(targetDir))
 			{
-				Directory.CreateDirectory(directoryName);
+				Directory.CreateDirectory(targetDir);
 			}
-			if (File.Exists(sourceFileName))
+			if (File.Exists(source))
 			{
-				File.Copy(sourceFileName, text, true);
+				File.Copy(source, target, true);
 			}
 		}
 
@@ -356,14 +352,13 @@ namespace BRIRONO.Launcher
 			}
 			if (e.Error == null)
 			{
-				MethodInvoker method = delegate
+				this.Invoke(new MethodInvoker(delegate
 				{
 					// An archive left by an earlier, interrupted update is replaced.
 					File.Delete(e.UserState.ToString());
 					File.Move(e.UserState.ToString() + ".tmp", e.UserState.ToString());
 					this.pbInstall.Value += 80 / this.mCount;
-				};
-				this.Invoke(method);
+				}));
 				return;
 			}
 			MessageBox.Show("更新失败，请重试！");
@@ -402,11 +397,11 @@ namespace BRIRONO.Launcher
 			string result = string.Empty;
 			try
 			{
-				using (FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
+				using (FileStream file = new FileStream(filePath, FileMode.Open, FileAccess.Read))
 				{
-					MD5CryptoServiceProvider mD5CryptoServiceProvider = new MD5CryptoServiceProvider();
-					result = Convert.ToBase64String(mD5CryptoServiceProvider.ComputeHash(stream));
-					mD5CryptoServiceProvider.Clear();
+					MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
+					result = Convert.ToBase64String(md5.ComputeHash(file));
+					md5.Clear();
 				}
 			}
 			catch (Exception)
@@ -421,15 +416,13 @@ namespace BRIRONO.Launcher
 			{
 				string[] directories = Directory.GetDirectories(dir);
 				string[] files = Directory.GetFiles(dir);
-				string[] array = files;
-				foreach (string path in array)
+				foreach (string file in files)
 				{
-					File.Delete(path);
+					File.Delete(file);
 				}
-				array = directories;
-				foreach (string dir2 in array)
+				foreach (string d in directories)
 				{
-					this.DeleteDir(dir2);
+					this.DeleteDir(d);
 				}
 			}
 			catch (Exception ex)
@@ -442,15 +435,15 @@ namespace BRIRONO.Launcher
 		{
 			using (ZipStorer zipStorer = ZipStorer.Open(zipFileFullPath, FileAccess.Read))
 			{
-				foreach (ZipStorer.ZipFileEntry current in zipStorer.ReadCentralDir())
+				foreach (ZipStorer.ZipFileEntry entry in zipStorer.ReadCentralDir())
 				{
-					string fileName = Path.Combine(destPath, current.FilenameInZip);
-					if (!WebInstallerFrm.IsInsideFolder(destPath, fileName))
+					string unzipFilePath = Path.Combine(destPath, entry.FilenameInZip);
+					if (!WebInstallerFrm.IsInsideFolder(destPath, unzipFilePath))
 					{
-						DLog.Write(string.Format("[UnzipFile]跳过无效路径{0}", current.FilenameInZip));
+						DLog.Write(string.Format("[UnzipFile]跳过无效路径{0}", entry.FilenameInZip));
 						continue;
 					}
-					zipStorer.ExtractFile(current, fileName);
+					zipStorer.ExtractFile(entry, unzipFilePath);
 				}
 			}
 		}
