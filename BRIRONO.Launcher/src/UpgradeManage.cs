@@ -517,7 +517,6 @@ namespace BRIRONO.Launcher
                     XmlDocument xmlDoc = new XmlDocument();
                     xmlDoc.Load(LauncherConfig.UpdateXml);
                     XmlElement root = xmlDoc.DocumentElement;
-                    var minorNode = root.SelectSingleNode("minor");
                     XmlNodeList minorNodeList = root.SelectSingleNode("minor").ChildNodes;
                     for (int i = 0; i < minorNodeList.Count; i++)
                     {

@@ -92,11 +92,11 @@ namespace BRIRONO.Skins
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(Resources.SkinConfig_Red);
                 XmlElement root = doc.DocumentElement;
-                XmlNodeList imageNodeList = root.SelectNodes("/SkinConfig/PropertyMapping/Property");
-                foreach (XmlNode imageNode in imageNodeList)
+                XmlNodeList propertyNodeList = root.SelectNodes("/SkinConfig/PropertyMapping/Property");
+                foreach (XmlNode propertyNode in propertyNodeList)
                 {
-                    string ikey = imageNode.Attributes["Key"].Value;
-                    string value = imageNode.Attributes["Value"].Value;
+                    string ikey = propertyNode.Attributes["Key"].Value;
+                    string value = propertyNode.Attributes["Value"].Value;
                     mPropertyTable.Add(ikey, value);
                 }
             }
